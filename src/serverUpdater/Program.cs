@@ -17,7 +17,7 @@ namespace serverUpdater
         {
             Console.Title = "Server update v0.1";
             var workDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var bufferDirectotyPath = workDirectory + @"\buffer";
+            var bufferDirectotyPath = Path.Combine(workDirectory, "buffer");
 
             if (!Directory.Exists(bufferDirectotyPath))
             {
@@ -33,7 +33,7 @@ namespace serverUpdater
                 try
                 {
                     String rndTmpFolder = Guid.NewGuid().ToString() + ".zip";
-                    string saveTo = bufferDirectotyPath + @"\" + rndTmpFolder;
+                    string saveTo = Path.Combine(bufferDirectotyPath, rndTmpFolder);
 
                     using (WebClient client = new WebClient())
                     {
@@ -209,7 +209,7 @@ namespace serverUpdater
                 FileInfo[] files = dir.GetFiles();
                 foreach (FileInfo file in files)
                 {
-                    string temppath = destDirName + @"\" + file.Name;
+                    string temppath = Path.Combine(destDirName, file.Name);
 
                     if (temppath.Length < 248)
                     {
@@ -228,7 +228,7 @@ namespace serverUpdater
                 {
                     foreach (DirectoryInfo subdir in dirs)
                     {
-                        string temppath = destDirName + @"\" + subdir.Name;
+                        string temppath = Path.Combine(destDirName, subdir.Name);
                         DirectoryCopy(subdir.FullName, temppath, copySubDirs);
                     }
                 }
