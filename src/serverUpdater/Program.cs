@@ -184,10 +184,9 @@ namespace serverUpdater
             if (sourceDirName.Length < 200)
             {
                 DirectoryInfo dir = new DirectoryInfo(sourceDirName);
-                DirectoryInfo[] dirs = null;
 
                 // Get the subdirectories for the specified directory.
-                dirs = dir.GetDirectories();
+                DirectoryInfo[] dirs = dir.GetDirectories();
 
                 if (!dir.Exists)
                 {
