@@ -61,7 +61,7 @@ namespace serverUpdater
                             Console.WriteLine("exract complite");
                             Console.WriteLine("");
 
-                            foreach (var serverData in JsonConvert.DeserializeObject(ConfigurationManager.AppSettings["servers"], typeof(List<ServerValue>)) as List<ServerValue>)
+                            foreach (var serverData in JsonConvert.DeserializeObject<List<ServerValue>>(ConfigurationManager.AppSettings["servers"]))
                             {
                                 bool skipped = false;
                                 bool canceled = false;
