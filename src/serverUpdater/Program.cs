@@ -32,8 +32,8 @@ namespace serverUpdater
             {
                 try
                 {
-                    String rndTmpFolder = Guid.NewGuid().ToString() + ".zip";
-                    string saveTo = Path.Combine(bufferDirectotyPath, rndTmpFolder);
+                    String rndTmpFileName = Guid.NewGuid().ToString() + ".zip";
+                    string saveTo = Path.Combine(bufferDirectotyPath, rndTmpFileName);
 
                     using (WebClient client = new WebClient())
                     {
